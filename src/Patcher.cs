@@ -276,7 +276,7 @@ namespace PPatch
 
                 if (acceptRanges && existingLength > 0)
                 {
-                    using (var fileStream = File.OpenWrite(localPath))
+                    using (var fileStream = File.Open(localPath, FileMode.Append))
                     {
                         do
                         {

@@ -53,7 +53,7 @@ namespace PPatch.Tests
             return path;
         }
 
-        private static string[] Files(string folder) =>
+        internal static string[] Files(string folder) =>
             Directory.GetFiles(folder, "*", SearchOption.AllDirectories)
                 .Select(f => Path.GetRelativePath(folder, f).Replace('\\', '/')).OrderBy(f => f, StringComparer.Ordinal).ToArray();
 
