@@ -436,7 +436,7 @@ namespace PPatch
                             CopyOrAdd(entry);
                             break;
                         case DELETE:
-                            var deleteFile = Path.Combine(_originDir, entry.Name);
+                            var deleteFile = EntryPath(entry);
                             if (!File.Exists(deleteFile))
                             {
                                 Warning("Attempted to delete {0}, but couldn't find it", deleteFile);
@@ -450,7 +450,7 @@ namespace PPatch
                             break;
 
                         case DIFF:
-                            var sourceFilePath = Path.Combine(_originDir, entry.Name);
+                            var sourceFilePath = EntryPath(entry);
 
                             //Temp file is the decompressed diff file
                             var tempFilePath = Path.GetTempFileName();
@@ -514,7 +514,7 @@ namespace PPatch
         /// <param name="zipEntry"></param>
         private void CopyOrAdd(ZipEntry zipEntry)
         {
-            var sourceFilePath = Path.Combine(_originDir, zipEntry.Name);
+            var sourceFilePath = EntryPath(zipEntry);
 
             // create directory for file path
             var parentDirectory = Path.GetDirectoryName(sourceFilePath);
@@ -525,6 +525,18 @@ namespace PPatch
                 Decompress(zipEntry, outputFile);
         }
 
+
+        /// <summary>
+        /// Path of the zip entry's file, which must stay inside the folder to patch
+        /// </summary>
+        private string EntryPath(ZipEntry zipEntry)
+        {
+            var path = Path.Combine(_originDir, zipEntry.Name);
+            var relative = Path.GetRelativePath(_originDir, path);
+            if (relative == ".." || relative.StartsWith(".." + Path.DirectorySeparatorChar) || Path.IsPathRooted(relative))
+                throw new UnauthorizedAccessException("Patch entry leaves the folder to patch: " + zipEntry.Name);
+            return path;
+        }
 
         private void Decompress(ZipEntry zipEntry, Stream copyTo)
         {

@@ -44,7 +44,7 @@ namespace PPatch
                 line = reader.ReadLine();
                 if (string.IsNullOrEmpty(line) || line.StartsWith("#")) continue;
                 var split = line.Split(unitSeparator);
-                Patches.Add(split[0].Trim(), new VersionInfo(split[1].Trim(), split[2].Trim(), split[3].Trim()));
+                Patches[split[0].Trim()] = new VersionInfo(split[1].Trim(), split[2].Trim(), split[3].Trim());
             }
         }
 

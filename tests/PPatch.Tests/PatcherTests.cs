@@ -102,6 +102,23 @@ namespace PPatch.Tests
         }
 
         [Fact]
+        public void EntriesLeavingTheFolderAreRefused()
+        {
+            var outside = NewFolder();
+            var dir = Path.Combine(outside, "app");
+            File.WriteAllText(Path.Combine(outside, "keep.txt"), "keep");
+            File.WriteAllText(Path.Combine(outside, "diff.txt"), Original);
+
+            Assert.Throws<UnauthorizedAccessException>(() => Patcher.ApplyPatch(dir, WritePatch("-1.0", ("../added.txt", "+", Text("added")))));
+            File.WriteAllText(Path.Combine(dir, Patcher.VersionFile), "1.0");
+            Assert.Throws<UnauthorizedAccessException>(() => Patcher.ApplyPatch(dir, WritePatch("1.0-1.1", ("../keep.txt", "-", new byte[0]))));
+            Assert.Throws<UnauthorizedAccessException>(() => Patcher.ApplyPatch(dir, WritePatch("1.0-1.1", ("../diff.txt", "*", Delta))));
+
+            Assert.Equal(new[] { "app/v.vers", "diff.txt", "keep.txt" }, Files(outside));
+            Assert.Equal(Original, File.ReadAllText(Path.Combine(outside, "diff.txt")));
+        }
+
+        [Fact]
         public void PartedPatchIsJoinedFromItsFirstPart()
         {
             var parts = NewFolder();
@@ -149,6 +166,9 @@ namespace PPatch.Tests
             Assert.Equal(toc.Write(), parsed.Write());
             Assert.Equal("http://updates/up.zip", parsed.NewVersion("1.0").Location);
             Assert.Null(parsed.NewVersion("1.1"));
+
+            parsed.Parse(toc.Write().Replace("bb", "cc"));
+            Assert.Equal("cc", parsed.NewVersion("1.0").Checksum);
         }
     }
 }
