@@ -2,7 +2,7 @@ using System;
 
 namespace PPatch
 {
-    internal static class DelegateExt
+    internal static class DelegateExtensions
     {
         public static void Raise<T>(this Action<T> action, T value)
         {
