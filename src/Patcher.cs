@@ -70,26 +70,25 @@ namespace PPatch
         {
             var versionFile = Path.Combine(originDir, VersionFile);
 
-            Action<string> status = log;
-            status.Raise("Getting update information");
+            log.Raise("Getting update information");
             var toc = GetToC(tocUrl);
 
             VersionToC.VersionInfo serverVersion;
 
             do
             {
-                string firstVersion;
+                string currentVersion;
                 if (!File.Exists(versionFile))
-                    firstVersion = "";
+                    currentVersion = "";
                 else
                     using (var streamReader = File.OpenText(versionFile))
                     {
                         var line = streamReader.ReadLine();
-                        firstVersion = line != null ? line.Trim() : "";
+                        currentVersion = line != null ? line.Trim() : "";
                     }
                 // check if we need to update
-                serverVersion = toc.NewVersion(firstVersion);
-                if (serverVersion == null && firstVersion == string.Empty)
+                serverVersion = toc.NewVersion(currentVersion);
+                if (serverVersion == null && currentVersion == string.Empty)
                     throw new Exception("Could not find start file");
 
                 if (serverVersion == null)
@@ -99,11 +98,11 @@ namespace PPatch
                 var patchFile = Path.GetTempFileName();
 
                 // download the patch
-                status.Raise("Downloading patch...");
+                log.Raise("Downloading patch...");
                 DownloadPatch(serverVersion, patchFile, log, progress);
 
                 // apply the patch
-                status.Raise("Applying...");
+                log.Raise("Applying...");
                 ApplyPatch(originDir, patchFile);
 
             } while (serverVersion != null);
@@ -115,23 +114,23 @@ namespace PPatch
         /// <returns></returns>
         public static bool NeedsToUpdate(string originDir, string tocUrl)
         {
-            var dest = Path.Combine(originDir, VersionFile);
-            string firstVersion;
-            if (!File.Exists(dest))
-                firstVersion = "";
+            var versionFile = Path.Combine(originDir, VersionFile);
+            string currentVersion;
+            if (!File.Exists(versionFile))
+                currentVersion = "";
             else
-                using (var streamReader = File.OpenText(dest))
+                using (var streamReader = File.OpenText(versionFile))
                 {
                     var line = streamReader.ReadLine();
-                    firstVersion = line != null ? line.Trim() : "";
+                    currentVersion = line != null ? line.Trim() : "";
                 }
 
             var toc = GetToC(tocUrl);
-            var needsUpdate = toc.NewVersion(firstVersion);
+            var needsUpdate = toc.NewVersion(currentVersion);
             if (needsUpdate != null) return true;
 
             //Was there a default version and a basic file, then assume we are fine
-            return String.IsNullOrEmpty(firstVersion);
+            return String.IsNullOrEmpty(currentVersion);
         }
 
         /// <summary>
