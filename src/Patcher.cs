@@ -170,16 +170,16 @@ namespace PPatch
         public static void DownloadPatch(VersionToC.VersionInfo info, string filePath, Action<string> log = null, Action<double> progress = null)
         {
             var uri = new Uri(info.Location);
-            var pathExt = uri.LocalPath;
+            var localPath = uri.LocalPath;
             var absolute = uri.AbsoluteUri;
-            var baseUri = absolute.Substring(0, absolute.Length - pathExt.Length);
+            var baseUri = absolute.Substring(0, absolute.Length - localPath.Length);
 
-            var ext = Path.GetExtension(pathExt);
+            var ext = Path.GetExtension(localPath);
             //If there is an extension, it's not a directory
-            if (!string.IsNullOrEmpty(Path.GetExtension(pathExt)))
+            if (!string.IsNullOrEmpty(ext))
             {
                 // in case it's broken into parts now
-                string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(uri.LocalPath);
+                string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(localPath);
                 if (fileNameWithoutExtension.EndsWith(PartedStart))
                 {
                     // Broken into parts!
@@ -192,7 +192,7 @@ namespace PPatch
                         while (true)
                         {
                             var partedPath =
-                                pathExt.Substring(0, pathExt.Length - Path.GetFileName(pathExt).Length) +
+                                localPath.Substring(0, localPath.Length - Path.GetFileName(localPath).Length) +
                                 fileNameWithoutExtension.Substring(0, fileNameWithoutExtension.Length - PartedLeadingZeros) + 
                                 i.ToString(PartFormat) + ext;
                             var tempFile = Path.GetTempFileName();
