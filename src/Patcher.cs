@@ -45,9 +45,9 @@ namespace PPatch
         private static readonly string PartFormat = "D"+PartedLeadingZeros;
 
         /// <summary>
-        /// Name of folders that are patches
+        /// End of the name of a patch's first part, before the extension
         /// </summary>
-        private const string PartedStart = "." + "00000000";
+        private const string PartedStart = ".00000000";
 
         private readonly string _originDir;
         private readonly string _patchFile;
